@@ -302,7 +302,7 @@ namespace GovPortalsApp
                             }
                             else if (prefsText.Contains("\"dual_engine\":{"))
                             {
-                                prefsText = prefsText.Replace("\"dual_engine\":{", "\"dual_engine\":{" + subListJson + "},");
+                                prefsText = prefsText.Replace("\"dual_engine\":{", "\"dual_engine\":{" + subListJson.TrimEnd(',') + "},");
                             }
 
                             File.WriteAllText(prefsPath, prefsText, System.Text.Encoding.UTF8);
