@@ -556,7 +556,7 @@ namespace GovPortalsApp
         {
             string[] testUrls = new string[]
             {
-                "https://www.nbrb.by/api/exrates/rates/431",
+                NbrbRatesHelper.ApiUrl + "431",
                 "http://vat.gov.by/mainPage/"
             };
 

@@ -9,6 +9,9 @@ namespace GovPortalsApp
 {
     public static class NbrbRatesHelper
     {
+        // Адрес API курсов НБРБ; переменная среды GOVPORTALS_NBRB_API задаёт другой (например, локальный сервер-заглушку)
+        public static readonly string ApiUrl = Environment.GetEnvironmentVariable("GOVPORTALS_NBRB_API") ?? "https://www.nbrb.by/api/exrates/rates/";
+
         private static string ExtractRate(string json)
         {
             Match m = Regex.Match(json ?? "", "\"Cur_OfficialRate\"\\s*:\\s*([0-9.]+)");
@@ -27,8 +30,8 @@ namespace GovPortalsApp
                     using (WebClient client = new WebClient())
                     {
                         client.Encoding = Encoding.UTF8;
-                        usd = ExtractRate(client.DownloadString("https://www.nbrb.by/api/exrates/rates/431"));
-                        rub = ExtractRate(client.DownloadString("https://www.nbrb.by/api/exrates/rates/456"));
+                        usd = ExtractRate(client.DownloadString(ApiUrl + "431"));
+                        rub = ExtractRate(client.DownloadString(ApiUrl + "456"));
                     }
                     if (!string.IsNullOrEmpty(usd) && !string.IsNullOrEmpty(rub) && onLoaded != null)
                     {

@@ -47,7 +47,7 @@ namespace GovPortalsApp
             try
             {
                 Program.ConfigureSafeTls();
-                string url = "https://www.portal.nalog.gov.by/grp/getData?unp=" + unp + "&charset=UTF-8&type=json";
+                string url = (Environment.GetEnvironmentVariable("GOVPORTALS_GRP_URL") ?? "https://www.portal.nalog.gov.by/grp/getData") + "?unp=" + unp + "&charset=UTF-8&type=json";
                 
                 HttpWebRequest req = (HttpWebRequest)WebRequest.Create(url);
                 req.Method = "GET";
