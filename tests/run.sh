@@ -7,6 +7,8 @@ cd "$(dirname "$0")/.."
 dotnet build tests
 mkdir -p stubs/bin
 mcs -out:stubs/bin/GovServicesServer.exe stubs/gov-services/GovServicesServer.cs
+gcc -shared -fPIC -o stubs/bin/libcrypt32.so stubs/token/token.c
+ln -sf libcrypt32.so stubs/bin/libadvapi32.so
 real_home="$HOME"
 test_home=$(mktemp -d)
 mono stubs/bin/GovServicesServer.exe 18085 stubs/gov-services &
@@ -15,4 +17,5 @@ trap 'kill $server; rm -rf "$test_home"' EXIT
 for i in $(seq 50); do (exec 3<>/dev/tcp/127.0.0.1/18085) 2>/dev/null && break; sleep 0.2; done
 export GOVPORTALS_NBRB_API=http://127.0.0.1:18085/api/exrates/rates/
 export GOVPORTALS_GRP_URL=http://127.0.0.1:18085/grp/getData
+export LD_LIBRARY_PATH="$PWD/stubs/bin${LD_LIBRARY_PATH:+:$LD_LIBRARY_PATH}"
 HOME="$test_home" DOTNET_CLI_HOME="$real_home" dotnet test tests --no-build
