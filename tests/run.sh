@@ -8,6 +8,8 @@ dotnet build tests
 mkdir -p stubs/bin
 mcs -out:stubs/bin/GovServicesServer.exe stubs/gov-services/GovServicesServer.cs
 gcc -shared -fPIC -o stubs/bin/libcrypt32.so stubs/token/token.c
+gcc -o stubs/bin/NTClientSoftware.exe stubs/hosts/ntclient.c
+gcc -o stubs/bin/avtunproxy.exe stubs/hosts/avtunproxy.c
 ln -sf libcrypt32.so stubs/bin/libadvapi32.so
 real_home="$HOME"
 test_home=$(mktemp -d)
