@@ -51,6 +51,7 @@ namespace GovPortalsApp.Tests
         // и туда, откуда её запускает Process.Start под Mono (косые черты развёрнуты, буква диска отброшена).
         private string LayHostProgram(string windowsPath, string stub)
         {
+            Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(windowsPath)));
             File.Copy(Path.Combine(StubBin, stub), windowsPath, true);
             laid.Add(Path.GetFullPath(windowsPath));
             string startPath = windowsPath.Replace('\\', '/');
