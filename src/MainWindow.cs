@@ -29,7 +29,7 @@ namespace GovPortalsApp
             StackPanel root = new StackPanel { Margin = new Thickness(12) };
             root.Children.Add(ratesText);
 
-            root.Children.Add(new TextBlock { Text = "Диагностика", FontWeight = FontWeights.Bold, Margin = new Thickness(0, 10, 0, 4) });
+            root.Children.Add(MakeHeader("Диагностика"));
             root.Children.Add(diagText);
             WrapPanel actions = new WrapPanel { Margin = new Thickness(0, 6, 0, 0) };
             actions.Children.Add(MakeButton("Проверить снова", delegate { RunDiagnosis(); }));
@@ -37,11 +37,11 @@ namespace GovPortalsApp
             actions.Children.Add(MakeButton("Режим IE в Edge для vat.gov.by", delegate { RunAndDiagnose(EdgeHelper.EnsureVatInEdgeIEMode, "Настройка Edge..."); }));
             root.Children.Add(actions);
 
-            root.Children.Add(new TextBlock { Text = "Сертификаты ГосСУОК", FontWeight = FontWeights.Bold, Margin = new Thickness(0, 10, 0, 4) });
+            root.Children.Add(MakeHeader("Сертификаты ГосСУОК"));
             certList.Height = 140;
             root.Children.Add(certList);
 
-            root.Children.Add(new TextBlock { Text = "Проверка УНП (ГРП МНС)", FontWeight = FontWeights.Bold, Margin = new Thickness(0, 10, 0, 4) });
+            root.Children.Add(MakeHeader("Проверка УНП (ГРП МНС)"));
             StackPanel unpRow = new StackPanel { Orientation = Orientation.Horizontal };
             unpBox.Width = 160;
             unpRow.Children.Add(unpBox);
@@ -49,7 +49,7 @@ namespace GovPortalsApp
             root.Children.Add(unpRow);
             root.Children.Add(unpText);
 
-            root.Children.Add(new TextBlock { Text = "Установка компонентов", FontWeight = FontWeights.Bold, Margin = new Thickness(0, 10, 0, 4) });
+            root.Children.Add(MakeHeader("Установка компонентов"));
             WrapPanel installs = new WrapPanel();
             installs.Children.Add(MakeButton("Установить ГосСУОК", delegate { ComponentInstaller.DownloadAndInstallGossuok(OnProgress, OnCompleted); }));
             installs.Children.Add(MakeButton("Установить AvTunProxy", delegate { ComponentInstaller.DownloadAndInstallAvTunProxy(OnProgress, OnCompleted); }));
@@ -67,6 +67,11 @@ namespace GovPortalsApp
                 Dispatcher.BeginInvoke(new Action(delegate { ratesText.Text = line; }));
             });
             RunDiagnosis();
+        }
+
+        private TextBlock MakeHeader(string text)
+        {
+            return new TextBlock { Text = text, FontWeight = FontWeights.Bold, Margin = new Thickness(0, 10, 0, 4) };
         }
 
         private Button MakeButton(string text, RoutedEventHandler onClick)
