@@ -86,7 +86,7 @@ namespace GovPortalsApp
                             byte[] data = conns.GetValue(n) as byte[];
                             if (data != null && data.Length > 8)
                             {
-                                data[8] = (byte)(data[8] | 8);
+                                data[8] = (byte)(data[8] | 4);
                                 conns.SetValue(n, data, RegistryValueKind.Binary);
                             }
                         }
@@ -298,7 +298,7 @@ namespace GovPortalsApp
 
                             if (prefsText.Contains("\"user_list_data_1\":{"))
                             {
-                                prefsText = prefsText.Replace("\"user_list_data_1\":{", subListJson);
+                                prefsText = prefsText.Replace("\"user_list_data_1\":{", subListJson).Replace(subListJson + "}", subListJson.TrimEnd(',') + "}");
                             }
                             else if (prefsText.Contains("\"dual_engine\":{"))
                             {
@@ -631,7 +631,7 @@ namespace GovPortalsApp
                         byte[] data = key.GetValue("DefaultConnectionSettings") as byte[];
                         if (data != null && data.Length > 8)
                         {
-                            return (data[8] & 8) != 0;
+                            return (data[8] & 4) != 0;
                         }
                     }
                 }

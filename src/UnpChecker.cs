@@ -92,6 +92,7 @@ namespace GovPortalsApp
                 {
                     res.ErrorMessage = "Сервер ГРП МНС временно недоступен: " + ex.Message;
                 }
+                if (exResp != null) exResp.Close();
                 return res;
             }
             catch (Exception ex)

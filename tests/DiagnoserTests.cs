@@ -113,6 +113,8 @@ namespace GovPortalsApp.Tests
             SetConnectionFlags(1);
             Assert.False(SystemDiagnoser.IsPacEnabled());
             SetConnectionFlags(9);
+            Assert.False(SystemDiagnoser.IsPacEnabled());
+            SetConnectionFlags(5);
             Assert.True(SystemDiagnoser.IsPacEnabled());
 
             string details;

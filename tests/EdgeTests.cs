@@ -31,6 +31,10 @@ namespace GovPortalsApp.Tests
             Assert.Contains("\"https://vat.gov.by/eInvoice/\":{\"date_added\"", prefs);
             Assert.Contains("\"consumer_mode\":{\"enabled_state\":1}", prefs);
             Assert.DoesNotContain(",}", prefs);
+
+            File.WriteAllText(prefsPath, "{\"dual_engine\":{\"user_list_data_1\":{}}}");
+            EdgeHelper.EnsureVatInEdgeIEMode();
+            Assert.DoesNotContain(",}", File.ReadAllText(prefsPath));
         }
     }
 }
