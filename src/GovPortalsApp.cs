@@ -298,12 +298,13 @@ namespace GovPortalsApp
 
                             if (prefsText.Contains("\"user_list_data_1\":{"))
                             {
-                                prefsText = prefsText.Replace("\"user_list_data_1\":{", subListJson).Replace(subListJson + "}", subListJson.TrimEnd(',') + "}");
+                                prefsText = prefsText.Replace("\"user_list_data_1\":{", subListJson);
                             }
                             else if (prefsText.Contains("\"dual_engine\":{"))
                             {
-                                prefsText = prefsText.Replace("\"dual_engine\":{", "\"dual_engine\":{" + subListJson.TrimEnd(',') + "},");
+                                prefsText = prefsText.Replace("\"dual_engine\":{", "\"dual_engine\":{" + subListJson + "},");
                             }
+                            prefsText = prefsText.Replace(subListJson + "}", subListJson.TrimEnd(',') + "}");
 
                             File.WriteAllText(prefsPath, prefsText, System.Text.Encoding.UTF8);
                         }
