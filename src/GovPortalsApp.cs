@@ -617,8 +617,7 @@ namespace GovPortalsApp
 
         public static bool IsAvTunProxyRunning()
         {
-            Process[] procs = Process.GetProcessesByName("avtunproxy");
-            return procs.Length > 0;
+            return Process.GetProcessesByName("avtunproxy").Length > 0;
         }
 
         public static bool IsPacEnabled()
